@@ -1,0 +1,90 @@
+using System;
+using System.IO;
+using Xunit;
+
+public class ProgramTests
+{
+    private const string Menu = "Select an option: ";
+    private const string StartPing = "Start ping? (Y/N): ";
+    private const string Quit = "Are you sure you want to quit? (Y/N): ";
+    private const string Success = @"\[\d\d:\d\d:\d\d\.\d{3}\] Success \(\d+ ms\)";
+    private const string IgnorePings = "sysctl -qw net.ipv4.icmp_echo_ignore_all=1;";
+
+    private static void WriteConfig(Terminal terminal, bool ntfy) =>
+        File.WriteAllText(Path.Combine(terminal.Folder, "ping_config.json"),
+            $$"""{"IPAddress":"127.0.0.1","FriendlyName":"Home","Interval":1,"EnableNTFY":{{(ntfy ? "true" : "false")}},"NTFYChannel":"pings","SummaryInterval":0}""");
+
+    private static Terminal StartLastConfig(string namespaceSetup = null, bool ntfy = false)
+    {
+        var terminal = new Terminal(namespaceSetup);
+        WriteConfig(terminal, ntfy);
+        terminal.Answer(Menu, "1");
+        terminal.Answer(StartPing, "Y");
+        return terminal;
+    }
+
+    [Fact]
+    public void MenuRejectsUnknownOptionAndExitsOnThree()
+    {
+        using var terminal = new Terminal();
+        terminal.Answer(Menu, "9");
+        terminal.Expect("Invalid option, try again.");
+        terminal.Answer(Menu, "3");
+        Assert.Equal(0, terminal.Exit());
+    }
+
+    [Fact]
+    public void LastConfigurationComesFromConfigFile()
+    {
+        using var terminal = new Terminal();
+        terminal.Answer(Menu, "1");
+        terminal.Expect("No previous configuration found.");
+
+        WriteConfig(terminal, ntfy: false);
+        terminal.Answer(Menu, "1");
+        terminal.Expect(@"Ping Test - Home \*+\r?\nIP Address: 127\.0\.0\.1\r?\nPing Interval: Every 1 seconds");
+        terminal.Answer(StartPing, "N");
+        terminal.Expect(Menu);
+    }
+
+    [Fact]
+    public void NewConfigurationIsSavedAndShown()
+    {
+        using var terminal = new Terminal();
+        terminal.Answer(Menu, "2");
+        terminal.Answer("Enter IP address to ping: ", "127.0.0.1");
+        terminal.Answer("(i.e. Main Server): ", "Lab");
+        terminal.Answer("Enter ping interval (seconds): ", "3");
+        terminal.Answer("Send remote updates using NTFY? (Y/N): ", "y");
+        terminal.Answer("Enter NTFY topic name: ", "lab-pings");
+        terminal.Answer("Enter summary interval (minutes): ", "5");
+        terminal.Expect(@"Ping Test - Lab \*+\r?\nIP Address: 127\.0\.0\.1\r?\nPing Interval: Every 3 seconds\r?\n\s*" +
+            @"NTFY Channel: lab-pings - www\.ntfy\.sh/lab-pings\r?\nSummary: Every 5 minutes");
+        Assert.Equal("""{"IPAddress":"127.0.0.1","FriendlyName":"Lab","Interval":3,"EnableNTFY":true,"NTFYChannel":"lab-pings","SummaryInterval":5}""",
+            File.ReadAllText(Path.Combine(terminal.Folder, "ping_config.json")));
+    }
+
+    [Theory]
+    [InlineData(null, Success)]
+    [InlineData(IgnorePings, @"\[\d\d:\d\d:\d\d\.\d{3}\] Failed \(\d+ ms\)")]
+    public void PingPrintsEachReply(string namespaceSetup, string line)
+    {
+        using var terminal = StartLastConfig(namespaceSetup);
+        terminal.Expect(line);
+        terminal.Expect(line);
+    }
+
+    [Fact]
+    public void EscapeAsksBeforeQuitting()
+    {
+        using var terminal = StartLastConfig();
+        terminal.Expect(Success);
+        terminal.Type("\x1b");
+        terminal.Answer(Quit, "N");
+        terminal.Expect(Success);
+        terminal.Expect(Success);
+        terminal.Type("\x1b");
+        terminal.Answer(Quit, "Y");
+        Assert.Equal(0, terminal.Exit());
+    }
+}
