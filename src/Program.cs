@@ -229,7 +229,7 @@ class Program
         }
 
         var content = new System.Net.Http.StringContent(message);
-        await client.PostAsync($"https://ntfy.sh/{currentConfig.NTFYChannel}", content);
+        await client.PostAsync($"{Environment.GetEnvironmentVariable("NTFY_SERVER") ?? "https://ntfy.sh"}/{currentConfig.NTFYChannel}", content);
     }
 
     /// <summary>

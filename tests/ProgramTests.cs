@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text.RegularExpressions;
 using Xunit;
 
 public class ProgramTests
@@ -86,5 +87,16 @@ public class ProgramTests
         terminal.Type("\x1b");
         terminal.Answer(Quit, "Y");
         Assert.Equal(0, terminal.Exit());
+    }
+
+    [Theory]
+    [InlineData("", @"Success: 1\r?\nFailed: 0\r?\n(?!Failure)")]
+    [InlineData(IgnorePings, @"Success: 0\r?\nFailed: 1\r?\nFailure Timestamps: \d\d:\d\d:\d\d\.\d{3}\r?\n")]
+    public void SummaryIsPostedToTopicAfterEachPing(string namespaceSetup, string counts)
+    {
+        string ntfy = $"dotnet {Terminal.Dll("Ntfy")} 8080 & until (: </dev/tcp/127.0.0.1/8080) 2>/dev/null; do sleep 0.1; done;";
+        using var terminal = StartLastConfig(namespaceSetup + ntfy, ntfy: true);
+        for (int summary = 0; summary < 2; summary++)
+            terminal.Expect($@"Topic: pings\r?\nPing Summary\r?\n=+\r?\nSender: {Regex.Escape(Environment.MachineName)}\r?\n{counts}");
     }
 }
