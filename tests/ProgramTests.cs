@@ -8,7 +8,8 @@ public class ProgramTests
     private const string Menu = "Select an option: ";
     private const string StartPing = "Start ping? (Y/N): ";
     private const string Quit = "Are you sure you want to quit? (Y/N): ";
-    private const string Success = @"\[\d\d:\d\d:\d\d\.\d{3}\] Success \(\d+ ms\)";
+    private const string Reply = @"\[\d\d:\d\d:\d\d\.\d{3}\] ";
+    private const string Success = Reply + @"Success \(\d+ ms\)";
     private const string IgnorePings = "sysctl -qw net.ipv4.icmp_echo_ignore_all=1;";
 
     private static void WriteConfig(Terminal terminal, bool ntfy) =>
@@ -67,7 +68,7 @@ public class ProgramTests
 
     [Theory]
     [InlineData(null, Success)]
-    [InlineData(IgnorePings, @"\[\d\d:\d\d:\d\d\.\d{3}\] Failed \(\d+ ms\)")]
+    [InlineData(IgnorePings, Reply + @"Failed \(\d+ ms\)")]
     public void PingPrintsEachReply(string namespaceSetup, string line)
     {
         using var terminal = StartLastConfig(namespaceSetup);

@@ -45,8 +45,8 @@ sealed class Terminal : IDisposable
 
     public static string Dll(string name) => Path.Combine(AppContext.BaseDirectory, name + ".dll");
 
-    /// <summary>Waits for the pattern after the last match and returns it.</summary>
-    public Match Expect(string pattern)
+    /// <summary>Waits for the pattern after the last match.</summary>
+    public void Expect(string pattern)
     {
         DateTime deadline = DateTime.Now.AddSeconds(30);
         while (true)
@@ -57,7 +57,7 @@ sealed class Terminal : IDisposable
                 if (match.Success)
                 {
                     mark = match.Index + match.Length;
-                    return match;
+                    return;
                 }
                 if (DateTime.Now > deadline)
                     throw new TimeoutException($"\"{pattern}\" did not appear in:\n{output}");
