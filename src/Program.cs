@@ -94,8 +94,10 @@ class Program
         string friendlyName = Console.ReadLine();
 
         Console.Write("Enter ping interval (seconds): ");
-        // int.Parse throws FormatException on non-numeric input.
-        int interval = int.Parse(Console.ReadLine());
+        // Input that isn't a whole number is asked for again.
+        int interval;
+        while (!int.TryParse(Console.ReadLine(), out interval))
+            Console.Write("Enter ping interval (seconds): ");
 
         Console.Write("Send remote updates using NTFY? (Y/N): ");
         bool enableNTFY = Console.ReadLine().Trim().ToUpper() == "Y";
@@ -110,7 +112,8 @@ class Program
             ntfyChannel = Console.ReadLine();
 
             Console.Write("Enter summary interval (minutes): ");
-            summaryInterval = int.Parse(Console.ReadLine());
+            while (!int.TryParse(Console.ReadLine(), out summaryInterval))
+                Console.Write("Enter summary interval (minutes): ");
         }
 
         currentConfig = new PingConfig
@@ -165,14 +168,21 @@ class Program
 
         while (keepRunning)
         {
-            // Send ping
-            PingReply reply = await ping.SendPingAsync(currentConfig.IPAddress);
+            // Send ping. An empty address, or one that can't be resolved, leaves reply null: a failure.
+            PingReply reply = null;
+            try
+            {
+                reply = await ping.SendPingAsync(currentConfig.IPAddress);
+            }
+            catch (Exception ex) when (ex is PingException || ex is ArgumentException)
+            {
+            }
 
             // Print status
-            string status = reply.Status == IPStatus.Success ? "Success" : "Failed";
-            Console.WriteLine($"[{DateTime.Now:HH:mm:ss.fff}] {status} ({reply.RoundtripTime} ms)");
+            string status = reply?.Status == IPStatus.Success ? "Success" : "Failed";
+            Console.WriteLine($"[{DateTime.Now:HH:mm:ss.fff}] {status} ({reply?.RoundtripTime ?? 0} ms)");
 
-            if (reply.Status == IPStatus.Success)
+            if (reply?.Status == IPStatus.Success)
             {
                 // Increment success count if successful
                 successCount++;
@@ -229,7 +239,15 @@ class Program
         }
 
         var content = new System.Net.Http.StringContent(message);
-        await client.PostAsync($"{Environment.GetEnvironmentVariable("NTFY_SERVER") ?? "https://ntfy.sh"}/{currentConfig.NTFYChannel}", content);
+        try
+        {
+            await client.PostAsync($"{Environment.GetEnvironmentVariable("NTFY_SERVER") ?? "https://ntfy.sh"}/{currentConfig.NTFYChannel}", content);
+        }
+        catch (System.Net.Http.HttpRequestException ex)
+        {
+            // With the server out of reach this summary is lost, and the test goes on.
+            Console.WriteLine($"[{DateTime.Now:HH:mm:ss.fff}] Summary notification failed: {ex.Message}");
+        }
     }
 
     /// <summary>

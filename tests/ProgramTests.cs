@@ -10,16 +10,17 @@ public class ProgramTests
     private const string Quit = "Are you sure you want to quit? (Y/N): ";
     private const string Reply = @"\[\d\d:\d\d:\d\d\.\d{3}\] ";
     private const string Success = Reply + @"Success \(\d+ ms\)";
+    private const string Failed = Reply + @"Failed \(0 ms\)";
     private const string IgnorePings = "sysctl -qw net.ipv4.icmp_echo_ignore_all=1;";
 
-    private static void WriteConfig(Terminal terminal, bool ntfy) =>
+    private static void WriteConfig(Terminal terminal, bool ntfy, string address = "127.0.0.1") =>
         File.WriteAllText(Path.Combine(terminal.Folder, "ping_config.json"),
-            $$"""{"IPAddress":"127.0.0.1","FriendlyName":"Home","Interval":1,"EnableNTFY":{{(ntfy ? "true" : "false")}},"NTFYChannel":"pings","SummaryInterval":0}""");
+            $$"""{"IPAddress":"{{address}}","FriendlyName":"Home","Interval":1,"EnableNTFY":{{(ntfy ? "true" : "false")}},"NTFYChannel":"pings","SummaryInterval":0}""");
 
-    private static Terminal StartLastConfig(string namespaceSetup = null, bool ntfy = false)
+    private static Terminal StartLastConfig(string namespaceSetup = null, bool ntfy = false, string address = "127.0.0.1")
     {
         var terminal = new Terminal(namespaceSetup);
-        WriteConfig(terminal, ntfy);
+        WriteConfig(terminal, ntfy, address);
         terminal.Answer(Menu, "1");
         terminal.Answer(StartPing, "Y");
         return terminal;
@@ -56,9 +57,11 @@ public class ProgramTests
         terminal.Answer(Menu, "2");
         terminal.Answer("Enter IP address to ping: ", "127.0.0.1");
         terminal.Answer("(i.e. Main Server): ", "Lab");
+        terminal.Answer("Enter ping interval (seconds): ", "five");
         terminal.Answer("Enter ping interval (seconds): ", "3");
         terminal.Answer("Send remote updates using NTFY? (Y/N): ", "y");
         terminal.Answer("Enter NTFY topic name: ", "lab-pings");
+        terminal.Answer("Enter summary interval (minutes): ", "");
         terminal.Answer("Enter summary interval (minutes): ", "5");
         terminal.Expect(@"Ping Test - Lab \*+\r?\nIP Address: 127\.0\.0\.1\r?\nPing Interval: Every 3 seconds\r?\n\s*" +
             @"NTFY Channel: lab-pings - www\.ntfy\.sh/lab-pings\r?\nSummary: Every 5 minutes");
@@ -67,11 +70,13 @@ public class ProgramTests
     }
 
     [Theory]
-    [InlineData(null, Success)]
-    [InlineData(IgnorePings, Reply + @"Failed \(\d+ ms\)")]
-    public void PingPrintsEachReply(string namespaceSetup, string line)
+    [InlineData(null, "127.0.0.1", Success)]
+    [InlineData(IgnorePings, "127.0.0.1", Failed)]
+    [InlineData("", "no-such-host.invalid", Failed)]
+    [InlineData(null, "", Failed)]
+    public void PingPrintsEachReply(string namespaceSetup, string address, string line)
     {
-        using var terminal = StartLastConfig(namespaceSetup);
+        using var terminal = StartLastConfig(namespaceSetup, address: address);
         terminal.Expect(line);
         terminal.Expect(line);
     }
@@ -88,6 +93,14 @@ public class ProgramTests
         terminal.Type("\x1b");
         terminal.Answer(Quit, "Y");
         Assert.Equal(0, terminal.Exit());
+    }
+
+    [Fact]
+    public void PingGoesOnWhenSummaryCannotBePosted()
+    {
+        using var terminal = StartLastConfig("", ntfy: true);
+        terminal.Expect(Reply + "Summary notification failed: ");
+        terminal.Expect(Success);
     }
 
     [Theory]
