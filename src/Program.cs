@@ -225,11 +225,11 @@ class Program
     {
         using var client = new System.Net.Http.HttpClient();
         string failureSummary = string.Join(", ", failureTimestamps);
-        string pcName = Environment.MachineName.ToString();
+        string pcName = Environment.MachineName;
 
         string message = "";
         // The timestamp list is added only when at least one ping failed.
-        if (failCount.Equals(0) == true)
+        if (failCount == 0)
         {
             message = $"Ping Summary\n==================\nSender: {pcName}\nSuccess: {successCount}\nFailed: {failCount}";
         }
